@@ -1,0 +1,9 @@
+namespace BugReporter
+{
+    public class ReportResponse
+    {
+        public string error { get; set; } = "";
+        public string success { get; set; } = "";
+        public ReportResponse() { }
+    }
+}
