@@ -28,8 +28,8 @@ namespace BugReporter
 
         string modID;
 
-        string url = "http://msc-report.example/report_upload.php";
-        const string host = "msc-report.example";
+        string url => "http://" + host + "/" + script;
+        readonly string host = Environment.GetEnvironmentVariable("BUGREPORTER_HOST") ?? "msc-report.example";
         const string script = "report_upload.php";
 
         bool descriptionGuiOpen = false;

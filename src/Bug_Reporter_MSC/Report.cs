@@ -19,12 +19,12 @@ namespace BugReporter
         }
         public Report(string name)
         {
-
+            this.name = name;
         }
 
         public Report(string[] files)
         {
-
+            this.files = files;
         }
     }
 }
