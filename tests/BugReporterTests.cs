@@ -110,8 +110,9 @@ public class BugReporterTests : IDisposable
             var entries = Entries(file, Shown(output, "Password"));
             Assert.Equal(new[] { "config/config.txt", "logs/a.log", "logs/sub/b.txt" }, entries.Keys.OrderBy(k => k));
             Assert.Equal("log line", entries["logs/a.log"]);
+            file.Position = 0;
+            Assert.Throws<BadPasswordException>(() => Entries(file, "wrong"));
         }
-        Assert.Throws<BadPasswordException>(() => Entries(File.OpenRead(zip), "wrong"));
         Assert.Contains("You can only upload to the server after you have", output);
     }
 
