@@ -16,7 +16,7 @@ namespace Example
         public override string Version => "1.0";
 
         public List<Report> reports = new List<Report>();
-        public bool requireDescription = true;
+        public bool requireDescription;
         BugReporter.BugReporter bugReporter;
 
         // A Report for each file or folder named; --no-description creates reports without a description.
