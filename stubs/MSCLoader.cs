@@ -46,7 +46,7 @@ namespace MSCLoader
             return modSettings[mod];
         }
 
-        public static void AddHeader(Mod mod, string text, Color backgroundColor, Color textColor) => Get(mod).Add(new Settings(null, text, (object)null));
+        public static void AddHeader(Mod mod, string text, Color backgroundColor, Color textColor) => AddText(mod, text);
 
         public static void AddText(Mod mod, string text) => Get(mod).Add(new Settings(null, text, (object)null));
 
