@@ -380,21 +380,21 @@ namespace BugReporter
 
         public static void SetupModSettings(Mod mod)
         {
-            Settings generateDescription = new Settings("BugReportUploadAgree", "Agree to upload to server", false);
+            Settings agreeUpload = new Settings("BugReportUploadAgree", "Agree to upload to server", false);
 
-            Settings generateWithDescription = new Settings("BugReportGenerate", "Generate", WorkAroundAction);
+            Settings generateReport = new Settings("BugReportGenerate", "Generate", WorkAroundAction);
 
             Settings openWebsite = new Settings("ReportRequestWebsite", "Open Website", OpenReportRequestWebsite);
 
             Settings.AddHeader(mod, "Bug Reporter <color=blue>by MelveTec</color>", Color.red, Color.white);
             Settings.AddButton(mod, openWebsite, "Open Website for getting an uploaded report");
 
-            Settings.AddCheckBox(mod, generateDescription);
+            Settings.AddCheckBox(mod, agreeUpload);
             Settings.AddText(mod, $"Tick this to <b>allow uploading</b> to the server after creation\n" +
                 $"The report is <b>automatically deleted after 7 days</b>\n" +
                 $"The report is <b>password protected and you have the only password</b>\n");
 
-            Settings.AddButton(mod, generateWithDescription, "Generate Report");
+            Settings.AddButton(mod, generateReport, "Generate Report");
 
             Settings.AddText(mod, $"This will generate a zip archive on your desktop\n" +
                 $"Zip archive is <b>encrypted and password protected</b>\n" +
