@@ -55,12 +55,12 @@ namespace BugReporter
 
             this.modID = mod.ID;
 
-            foreach (Settings h in Settings.Get(mod))
+            foreach (Settings setting in Settings.Get(mod))
             {
-                if (h.ID == "BugReportUploadAgree") { agreeUpload = h; continue; }
-                if (h.ID == "BugReportGenerate")
+                if (setting.ID == "BugReportUploadAgree") { agreeUpload = setting; continue; }
+                if (setting.ID == "BugReportGenerate")
                 {
-                    generateReport = h;
+                    generateReport = setting;
                     generateReport.DoAction = HandleSettingsGenerateClicked;
                     continue;
                 }
@@ -236,9 +236,9 @@ namespace BugReporter
             {
                 playerStop.Value = true;
                 playerInMenu.Value = true;
-                float temp = screenPercent / 100.0f;
-                int screenWidth = (int)(Screen.width * temp);
-                int screenHeight = (int)(Screen.height * temp);
+                float screenFraction = screenPercent / 100.0f;
+                int screenWidth = (int)(Screen.width * screenFraction);
+                int screenHeight = (int)(Screen.height * screenFraction);
 
                 GUIStyle errorStyle = new GUIStyle(GUI.skin.GetStyle("label"));
                 GUIStyle textAreaStyle = new GUIStyle(GUI.skin.GetStyle("textArea"));
@@ -407,9 +407,9 @@ namespace BugReporter
 
         string GenerateRandomString(int length)
         {
-            RNGCryptoServiceProvider x = new RNGCryptoServiceProvider();
+            RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider();
             byte[] data = new byte[length];
-            x.GetBytes(data);
+            rng.GetBytes(data);
             return Convert.ToBase64String(data);
         }
 
