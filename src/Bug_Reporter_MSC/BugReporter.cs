@@ -149,14 +149,13 @@ namespace BugReporter
             string pw = GenerateRandomString(6);
             string reportID = Guid.NewGuid().ToString();
 
-            DateTime myDateTime = System.DateTime.Now;
-            string sqlFormattedDate = myDateTime.ToString("G", CultureInfo.CreateSpecificCulture("de-DE"));
-            sqlFormattedDate = sqlFormattedDate.Replace(".", "-");
-            sqlFormattedDate = sqlFormattedDate.Replace(" ", "_");
-            sqlFormattedDate = sqlFormattedDate.Replace(":", "-");
+            string formattedDate = DateTime.Now.ToString("G", CultureInfo.CreateSpecificCulture("de-DE"));
+            formattedDate = formattedDate.Replace(".", "-");
+            formattedDate = formattedDate.Replace(" ", "_");
+            formattedDate = formattedDate.Replace(":", "-");
 
             var outputDir = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
-            var fileName = $"[{reportID}]_{mod.Version}_{sqlFormattedDate}.zip";
+            var fileName = $"[{reportID}]_{mod.Version}_{formattedDate}.zip";
             var outputPath = Path.Combine(outputDir, fileName);
 
             CreateZip(outputPath, pw);
