@@ -431,9 +431,7 @@ namespace BugReporter
                         memoryzip.Encryption = EncryptionAlgorithm.WinZipAes256;
                         memoryzip.Password = password;
 
-#pragma warning disable IDE0017 // Simplify object initialization
                         string root = "Report";
-#pragma warning restore IDE0017 // Simplify object initialization
 
                         foreach (var report in reports)
                         {
